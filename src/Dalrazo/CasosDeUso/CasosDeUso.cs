@@ -1,0 +1,5 @@
+namespace Dalrazo.CasosDeUso.Modelos
+{
+	public interface IUnidadDeTrabajo { }
+	public class UnidadDeTrabajoObsoleta : IUnidadDeTrabajo { }
+}

@@ -1,0 +1,4 @@
+namespace Dalrazo.EF.Servicios
+{
+	public class ProveedorDeUnidadesDeTrabajoEF { }
+}
