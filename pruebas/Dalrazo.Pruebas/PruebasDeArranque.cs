@@ -65,7 +65,7 @@ namespace Dalrazo.Pruebas
 			JsonSerializerOptions v_opciones=v_host.Services.GetService<JsonSerializerOptions>();
 			dynamic v_objeto=JsonSerializer.Deserialize<object>("{\"a\":[1,2.5],\"b\":{\"c\":\"d\"}}", v_opciones);
 			Assert.Equal("{\"tipo\":\""+typeof(int).AssemblyQualifiedName+"\",\"secreto\":\"s\"}", await v_host.GetTestClient().GetStringAsync("/prueba"));
-			Assert.Equal((1L, 2.5, "d"), ((long)v_objeto.a[0], (double)v_objeto.a[1], (string)v_objeto.b.c));
+			Assert.Equal((1L, 2.5, "d"), ((long)(object)v_objeto.a[0], (double)v_objeto.a[1], (string)v_objeto.b.c));
 			Assert.Equal(typeof(int), JsonSerializer.Deserialize<Type>("\""+typeof(int).AssemblyQualifiedName+"\"", v_opciones));
 		}
 
@@ -84,7 +84,7 @@ namespace Dalrazo.Pruebas
 		{
 			HttpClient v_cliente=(await Arranca()).GetTestClient();
 			Assert.Equal("es-ES", await v_cliente.GetStringAsync("/cultura.txt"));
-			v_cliente.DefaultRequestHeaders.Add("Origin", "http://otro.org");
+			v_cliente.DefaultRequestHeaders.Add("Origin", "http://otro");
 			v_cliente.DefaultRequestHeaders.Add("Accept-Language", "fr-FR");
 			HttpResponseMessage v_respuesta=await v_cliente.GetAsync("/cultura.txt");
 			Assert.Equal(("*", "fr-FR"), (v_respuesta.Headers.GetValues("Access-Control-Allow-Origin").Single(), await v_respuesta.Content.ReadAsStringAsync()));
