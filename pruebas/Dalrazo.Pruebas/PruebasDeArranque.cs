@@ -46,7 +46,7 @@ namespace Dalrazo.Pruebas
 		[Fact]
 		public async Task SirveLaPaginaYElHub()
 		{
-			HttpClient v_cliente=(await Arranca()).GetTestClient();
+			var v_cliente=(await Arranca()).GetTestClient();
 			Assert.Contains("<h1>Dalrazo</h1>", await v_cliente.GetStringAsync("/"));
 			(await v_cliente.PostAsync("/_blazor/negotiate?negotiateVersion=1", null)).EnsureSuccessStatusCode();
 		}
@@ -54,15 +54,15 @@ namespace Dalrazo.Pruebas
 		[Fact]
 		public async Task ValidaElJwtConLasOpcionesCargadas()
 		{
-			TokenValidationParameters v_validacion=(await Arranca()).Services.GetService<IOptionsMonitor<JwtBearerOptions>>().Get("Bearer").TokenValidationParameters;
+			var v_validacion=(await Arranca()).Services.GetService<IOptionsMonitor<JwtBearerOptions>>().Get("Bearer").TokenValidationParameters;
 			Assert.Equal(("E", "A", "C"), (v_validacion.ValidIssuer, v_validacion.ValidAudience, Encoding.UTF8.GetString(((SymmetricSecurityKey)v_validacion.IssuerSigningKey).Key)));
 		}
 
 		[Fact]
 		public async Task ConvierteJson()
 		{
-			IHost v_host=await Arranca();
-			JsonSerializerOptions v_opciones=v_host.Services.GetService<JsonSerializerOptions>();
+			var v_host=await Arranca();
+			var v_opciones=v_host.Services.GetService<JsonSerializerOptions>();
 			dynamic v_objeto=JsonSerializer.Deserialize<object>("{\"a\":[1,2.5],\"b\":{\"c\":\"d\"}}", v_opciones);
 			Assert.Equal("{\"tipo\":\""+typeof(int).AssemblyQualifiedName+"\",\"secreto\":\"s\"}", await v_host.GetTestClient().GetStringAsync("/prueba"));
 			Assert.Equal((1L, 2.5, "d"), ((long)(object)v_objeto.a[0], (double)v_objeto.a[1], (string)v_objeto.b.c));
@@ -72,8 +72,8 @@ namespace Dalrazo.Pruebas
 		[Fact]
 		public async Task RegistraLosServiciosYLosDelModulo()
 		{
-			IHost v_host=await Arranca("Staging");
-			IServiceProvider v_servicios=v_host.Services.CreateScope().ServiceProvider;
+			var v_host=await Arranca("Staging");
+			var v_servicios=v_host.Services.CreateScope().ServiceProvider;
 			Assert.Same(v_host.Services.GetService<Generico<int>>(), Assert.IsType<Generico<int>>(v_servicios.GetService<Generico<int>>()));
 			Assert.IsType<Autenticacion.Servicios.ServicioDeAutorizacionSpyApiDeCookie>(v_servicios.GetService<Redes.Servicios.IServicioDeAutorizacionSpyApi>());
 			Assert.Equal("Staging", v_servicios.GetService<Entorno>().Nombre);
@@ -82,11 +82,11 @@ namespace Dalrazo.Pruebas
 		[Fact]
 		public async Task MontaLaTuberia()
 		{
-			HttpClient v_cliente=(await Arranca()).GetTestClient();
+			var v_cliente=(await Arranca()).GetTestClient();
 			Assert.Equal("es-ES", await v_cliente.GetStringAsync("/cultura.txt"));
 			v_cliente.DefaultRequestHeaders.Add("Origin", "http://otro");
 			v_cliente.DefaultRequestHeaders.Add("Accept-Language", "fr-FR");
-			HttpResponseMessage v_respuesta=await v_cliente.GetAsync("/cultura.txt");
+			var v_respuesta=await v_cliente.GetAsync("/cultura.txt");
 			Assert.Equal(("*", "fr-FR"), (v_respuesta.Headers.GetValues("Access-Control-Allow-Origin").Single(), await v_respuesta.Content.ReadAsStringAsync()));
 		}
 
