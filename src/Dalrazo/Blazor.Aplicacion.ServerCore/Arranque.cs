@@ -161,7 +161,8 @@ namespace Dalrazo.Blazor.Aplicacion.Server
 
 			var v_ensamblados=BuscaEnsambladosConTiposDecoradosCon<Inyecciones.Atributos.ServicioAttribute>().ToArray();
 
-			var v_tiposDeServicios=from v_tipo in v_ensamblados.SelectMany(p_ensamblado => p_ensamblado.GetExportedTypes()) 
+			var v_tiposDeServicios=from v_tipo in v_ensamblados.SelectMany(p_ensamblado => { try { return p_ensamblado.GetTypes(); } catch(ReflectionTypeLoadException ex) { return ex.Types; } }) 
+								   where v_tipo?.IsVisible==true 
 								   let v_atributos=v_tipo.GetCustomAttributes<Inyecciones.Atributos.ServicioAttribute>() 
 								   where v_atributos.Any() 
 								   select (v_tipo, v_atributos);
@@ -261,12 +262,12 @@ namespace Dalrazo.Blazor.Aplicacion.Server
 				{
 					Type[] v_tiposExportados;
 
-					try { v_tiposExportados=v_ensamblado.GetExportedTypes(); }
+					try { v_tiposExportados=v_ensamblado.GetTypes(); }
 					catch(ReflectionTypeLoadException ex) { v_tiposExportados=ex.Types; }
 
 					if(v_tiposExportados!=null)
 					{
-						bool v_decoradoConT=v_tiposExportados.Any(p_tipo => p_tipo.GetCustomAttributes<T>().Any());
+						bool v_decoradoConT=v_tiposExportados.Any(p_tipo => p_tipo!=null && p_tipo.GetCustomAttributes<T>().Any());
 
 						if(v_decoradoConT) yield return v_ensamblado;
 					}
