@@ -28,8 +28,6 @@ using Dalrazo.Tareas.Configuraciones;
 using Dalrazo.Tareas.Servicios;
 using Dalrazo.Trazas.Configuraciones;
 
-using encadenado = Dalrazo.CasosDeUso.Modelos.UnidadDeTrabajoObsoleta;
-
 namespace Dalrazo.Blazor.Aplicacion.Server
 {
 	public abstract class Arranque
@@ -96,7 +94,7 @@ namespace Dalrazo.Blazor.Aplicacion.Server
 
 			v_opciones.UnidadesDeTrabajo().Usa<ProveedorDeUnidadesDeTrabajoEF>();
 
-			v_opciones.Servicios().IncluyeScoped<IUnidadDeTrabajo, encadenado>();
+			v_opciones.Servicios().IncluyeScoped<IUnidadDeTrabajo, UnidadDeTrabajoObsoleta>();
 
 			v_opciones.Idiomas().Usa();
 
