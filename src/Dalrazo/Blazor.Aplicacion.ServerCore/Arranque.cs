@@ -252,9 +252,7 @@ namespace Dalrazo.Blazor.Aplicacion.Server
 
 		private static IEnumerable<Assembly> BuscaEnsambladosConTiposDecoradosCon<T>() where T: Attribute
 		{
-			Assembly[] v_ensamblados=AppDomain.CurrentDomain.GetAssemblies().ToArray();
-
-			foreach(Assembly v_ensamblado in v_ensamblados)
+			foreach(Assembly v_ensamblado in AppDomain.CurrentDomain.GetAssemblies())
 			{
 				if(!v_ensamblado.IsDynamic)
 				{
