@@ -256,14 +256,14 @@ namespace Dalrazo.Blazor.Aplicacion.Server
 			{
 				if(!v_ensamblado.IsDynamic)
 				{
-					Type[] v_tiposExportados;
+					Type[] v_tipos;
 
-					try { v_tiposExportados=v_ensamblado.GetTypes(); }
-					catch(ReflectionTypeLoadException ex) { v_tiposExportados=ex.Types; }
+					try { v_tipos=v_ensamblado.GetTypes(); }
+					catch(ReflectionTypeLoadException ex) { v_tipos=ex.Types; }
 
-					if(v_tiposExportados!=null)
+					if(v_tipos!=null)
 					{
-						bool v_decoradoConT=v_tiposExportados.Any(p_tipo => p_tipo!=null && p_tipo.GetCustomAttributes<T>().Any());
+						bool v_decoradoConT=v_tipos.Any(p_tipo => p_tipo!=null && p_tipo.GetCustomAttributes<T>().Any());
 
 						if(v_decoradoConT) yield return v_ensamblado;
 					}
